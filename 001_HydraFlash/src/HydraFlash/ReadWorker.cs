@@ -1,0 +1,48 @@
+using System;
+using System.ComponentModel;
+
+namespace HydraFlash
+{
+    public class ReadWorker : BackgroundWorker
+    {
+        public ReadWorker()
+        {
+            WorkerReportsProgress = true;
+        }
+
+        protected override void OnDoWork(DoWorkEventArgs e)
+        {
+            //  Turn the argument into an int
+            int position = (int)e.Argument;
+
+            //  Calculate the address of the position that we want to read
+            int address = Hardware.GetInfo().GetPositionAddress(position);
+
+            //  Initialize the var to save the calibration into
+            byte[] info = new byte[0x40000];
+
+            int length = 4096;
+
+            int offset = 0;
+
+            while (offset < info.Length)
+            {
+                int count = Math.Min(info.Length - offset, length);
+
+                //  Read the calibration data from the hardware and put into byte array
+                byte[] data = Hardware.Read(address + offset, count);
+                Buffer.BlockCopy(data, 0, info, offset, count);
+                offset += count;
+
+                //  Calculate the progress after the block we just read
+                int progress = (int)(offset * 100f / (float)info.Length);
+
+                //  Report the progress to the calling worker
+                ReportProgress(progress, null);
+            }
+
+            //  Set the results of the worker
+            e.Result = info;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System.ComponentModel;
+
+namespace HydraFlash
+{
+    public class VerifyWorker : BackgroundWorker
+    {
+        protected override void OnDoWork(DoWorkEventArgs e)
+        {
+        }
+    }
+}
