@@ -1021,7 +1021,33 @@ namespace DRAVERIX.Hardware
         /// <returns>The read data.</returns>        
         public byte[] ReadFlash(int address, int len)
         {           
-            return null;
+            UsbMessage request = new UsbMessage((int)BootCommands.ReadFlash);
+            request.Routing = UsbMessage.NewRouting();
+            // Payload is the address and the length, two little-endian Int32 values.
+            request.Data = new byte[8];
+            BitConverter.GetBytes(address).CopyTo(request.Data, 0);
+            BitConverter.GetBytes(len).CopyTo(request.Data, 4);
+            UsbMessage response = Transfer(request, request.Command, 1000);
+            if (response != null)
+            {
+                // The reply is the data read; a single byte instead is a NAK code.
+                if (response.Data != null && response.Data.Length == len)
+                {
+                    return response.Data;
+                }
+                else if (response.Data != null && response.Data.Length == 1)
+                {
+                    throw new DeviceIOException(string.Format("ReadFlash - NAK '0x{0:X2}'", response.Data[0]));
+                }
+                else
+                {
+                    throw new DeviceIOException(string.Format("ReadFlash - Invalid response size"));
+                }
+            }
+            else
+            {
+                throw new DeviceIOException("ReadFlash - No device response");
+            }
         }
         #endregion
     }

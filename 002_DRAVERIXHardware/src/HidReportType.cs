@@ -1,0 +1,12 @@
+namespace DRAVERIX.Hardware
+{
+    /// <summary>
+    /// The kind of a HID report.
+    /// </summary>
+    public enum HidReportType
+    {
+        Input,
+        Output,
+        Feature,
+    }
+}
