@@ -1,0 +1,39 @@
+#!/usr/bin/env bash
+# ./run.sh test  - installs what is missing, builds, runs all tests under Xvfb
+# ./run.sh start - builds and starts the program on the stand-ins
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+
+install() {
+    if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || [ ! -e /usr/lib/libgdiplus.so ]; then
+        apt-get update -qq
+        DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel xvfb xauth libgdiplus >/dev/null
+    fi
+}
+
+case "${1:-}" in
+test)
+    install
+    dotnet build tests/Tests.csproj -nologo -v q
+    runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe)
+    set +e
+    xvfb-run -a mono "$runner" tests/bin/Debug/net48/HydraFlash.Tests.dll -parallel none | tee /tmp/hydra-tests.log
+    status=${PIPESTATUS[0]}
+    set -e
+    # "Total: 3, Errors: 0, Failed: 0, Skipped: 0" -> the plain closing line
+    sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' /tmp/hydra-tests.log |
+        awk '{ print "tests: " ($1 - $3 - $4) " passed, " ($2 + $3) " failed, " $4 " skipped" }'
+    exit "$status"
+    ;;
+start)
+    install
+    dotnet build 001_HydraFlash/HydraFlash.csproj -nologo -v q
+    exe=001_HydraFlash/bin/Debug/net48/HydraFlash.exe
+    if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a mono "$exe"; else exec mono "$exe"; fi
+    ;;
+*)
+    echo "usage: ./run.sh test|start" >&2
+    exit 2
+    ;;
+esac
