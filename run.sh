@@ -18,7 +18,8 @@ test)
     dotnet build tests/Tests.csproj -nologo -v q
     runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe)
     set +e
-    xvfb-run -a mono "$runner" tests/bin/Debug/net48/HydraFlash.Tests.dll -parallel none | tee /tmp/hydra-tests.log
+    # A home of its own keeps the tests' registry and settings apart from the user's.
+    HOME=$(mktemp -d) xvfb-run -a mono "$runner" tests/bin/Debug/net48/HydraFlash.Tests.dll -parallel none | tee /tmp/hydra-tests.log
     status=${PIPESTATUS[0]}
     set -e
     # "Total: 3, Errors: 0, Failed: 0, Skipped: 0" -> the plain closing line
