@@ -30,8 +30,28 @@ test)
 start)
     install
     dotnet build 001_HydraFlash/HydraFlash.csproj -nologo -v q
-    exe=001_HydraFlash/bin/Debug/net48/HydraFlash.exe
-    if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a mono "$exe"; else exec mono "$exe"; fi
+    exe=$PWD/001_HydraFlash/bin/Debug/net48/HydraFlash.exe
+    port=${HYDRA_VENDOR_PORT:-8093}
+    python3 stubs/vendor_server.py "${HYDRA_VENDOR_DIR:-/tmp/HydraVendor}" "$port" &
+    trap 'kill $!' EXIT
+    # The AlternateIP setting points the program at the vendor server stand-in. Mono keeps the
+    # user settings of an exe under the SHA-1 of its file URL.
+    config=~/.local/share/HydraFlash/HydraFlash.exe_Url_$(printf 'file://%s' "$exe" | sha1sum | cut -c1-40)/user.config
+    python3 - "$config" "127.0.0.1:$port" <<'PY'
+import os, sys, xml.etree.ElementTree as ET
+path, address = sys.argv[1:]
+tree = ET.parse(path) if os.path.exists(path) else ET.ElementTree(ET.fromstring(
+    "<configuration><userSettings><HydraFlash.Properties.Settings/></userSettings></configuration>"))
+settings = tree.find("userSettings/HydraFlash.Properties.Settings")
+setting = settings.find("setting[@name='AlternateIP']")
+if setting is None:
+    setting = ET.SubElement(settings, "setting", name="AlternateIP", serializeAs="String")
+    ET.SubElement(setting, "value")
+setting.find("value").text = address
+os.makedirs(os.path.dirname(path), exist_ok=True)
+tree.write(path, xml_declaration=True, encoding="utf-8")
+PY
+    if [ -z "${DISPLAY:-}" ]; then xvfb-run -a mono "$exe"; else mono "$exe"; fi
     ;;
 *)
     echo "usage: ./run.sh test|start" >&2
