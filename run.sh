@@ -6,9 +6,9 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 
 install() {
-    if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || [ ! -e /usr/lib/libgdiplus.so ]; then
+    if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || [ ! -e /usr/lib/libgdiplus.so ] || ! command -v ip >/dev/null; then
         apt-get update -qq
-        DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel xvfb xauth libgdiplus >/dev/null
+        DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel xvfb xauth libgdiplus iproute2 >/dev/null
     fi
 }
 
@@ -18,8 +18,10 @@ test)
     dotnet build tests/Tests.csproj -nologo -v q
     runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe)
     set +e
-    # A home of its own keeps the tests' registry and settings apart from the user's.
-    HOME=$(mktemp -d) xvfb-run -a mono "$runner" tests/bin/Debug/net48/HydraFlash.Tests.dll -parallel none | tee /tmp/hydra-tests.log
+    # A home of its own keeps the tests' registry and settings apart from the user's, and a
+    # network namespace with loopback alone lets them plug a network in and out.
+    HOME=$(mktemp -d) unshare -nm sh -c 'mount -t sysfs sysfs /sys && ip link set lo up && exec "$@"' sh \
+        xvfb-run -a mono "$runner" tests/bin/Debug/net48/HydraFlash.Tests.dll -parallel none | tee /tmp/hydra-tests.log
     status=${PIPESTATUS[0]}
     set -e
     # "Total: 3, Errors: 0, Failed: 0, Skipped: 0" -> the plain closing line

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using HydraFlash.Forms;
@@ -11,9 +12,17 @@ namespace HydraFlash
         const string BanURL = "http://vendor.example/hydra/downloads/banned.draverix?sn={0}";
         const string ExpandedURL = "http://vendor.example/hydra/downloads/expanded.draverix?sn={0}";
 
+        /// <summary>
+        /// True when an interface other than loopback or a tunnel is up (Mono's
+        /// NetworkInterface.GetIsNetworkAvailable answers true whatever the interfaces are)
+        /// </summary>
         public static bool IsNetworkAvailable
         {
-            get { return NetworkInterface.GetIsNetworkAvailable(); }
+            get
+            {
+                return NetworkInterface.GetAllNetworkInterfaces().Any(n => n.OperationalStatus == OperationalStatus.Up &&
+                    n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel);
+            }
         }
 
         /// <summary>
