@@ -201,12 +201,17 @@ namespace DRAVERIX.Hardware
             lock (devices)
             {
                 gone = devices.Where(d => !present.Any(a => a.Path == d.Path)).ToArray();
-                devices.RemoveAll(d => gone.Contains(d));
             }
             foreach (Device device in gone)
             {
+                // Known, though disconnected, until its removal is reported: a caller that has not
+                // yet heard of it (e.g. a status timer) still finds it.
                 device.Dispose();
                 OnDeviceConnectionChanged(device.Handle);
+                lock (devices)
+                {
+                    devices.Remove(device);
+                }
             }
 
             if (ContainerControl != null && !ContainerControl.IsHandleCreated)
