@@ -21,7 +21,7 @@ test)
     # A home of its own keeps the tests' registry and settings apart from the user's, and a
     # network namespace with loopback alone lets them plug a network in and out.
     HOME=$(mktemp -d) unshare -nm sh -c 'mount -t sysfs sysfs /sys && ip link set lo up && exec "$@"' sh \
-        xvfb-run -a mono "$runner" tests/bin/Debug/net48/HydraFlash.Tests.dll -parallel none | tee /tmp/hydra-tests.log
+        timeout 1800 xvfb-run -a mono "$runner" tests/bin/Debug/net48/HydraFlash.Tests.dll -parallel none | tee /tmp/hydra-tests.log
     status=${PIPESTATUS[0]}
     set -e
     # "Total: 3, Errors: 0, Failed: 0, Skipped: 0" -> the plain closing line
