@@ -6,10 +6,16 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 
 install() {
-    if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || [ ! -e /usr/lib/libgdiplus.so ] || ! command -v ip >/dev/null; then
+    if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || [ ! -e /usr/lib/libgdiplus.so ] ||
+       ! command -v ip >/dev/null || ! command -v cupsd >/dev/null || [ ! -e /usr/lib/cups/backend/cups-pdf ]; then
         apt-get update -qq
-        DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel xvfb xauth libgdiplus iproute2 >/dev/null
+        DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel xvfb xauth libgdiplus iproute2 cups printer-driver-cups-pdf >/dev/null
     fi
+    # Printing needs a printer: a CUPS PDF printer (its files go to ~/PDF of the printing user).
+    pgrep -x cupsd >/dev/null || cupsd
+    for _ in $(seq 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
+    lpstat -p PDF >/dev/null 2>&1 || lpadmin -p PDF -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd 2>/dev/null
+    lpadmin -d PDF
 }
 
 case "${1:-}" in

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using HydraFlash.Controls;
 using HydraFlash.Forms;
@@ -166,6 +167,21 @@ namespace HydraFlash.Tests.App
 
                 window.Call("Program");
                 Assert.True(window.Modals.Saw("Notice: There are no positions that require programming"));
+
+                // With nothing pending the list is printed, here to a file through the print dialog.
+                string printed = window.State("list.ps");
+                window.Modals.Answer = form =>
+                {
+                    PrintDialog dialog = MainWindow.Get<PrintDialog>(form, "owner");
+                    dialog.PrinterSettings.PrintToFile = true;
+                    dialog.PrinterSettings.PrintFileName = printed;
+                    return DialogResult.OK;
+                };
+                window.Call("printCalList", null, EventArgs.Empty);
+                string text = string.Concat(Regex.Matches(File.ReadAllText(printed), @"\(((?:\\.|[^\\)])*)\)").Cast<Match>().Select(m => m.Groups[1].Value));
+                Assert.Contains("Hydra Serial Number: " + MainWindow.Serial + "Hydra Firmware Version: 1.0.0.0" +
+                    "01 - **BLANK**02 - Local File : one.efu03 - Local File : new.bin04 - **BLANK**", text);
+                Assert.Contains("15 - **BLANK**", text);
             }
         }
 
