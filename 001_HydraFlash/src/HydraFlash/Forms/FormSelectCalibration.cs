@@ -18,10 +18,11 @@ namespace HydraFlash.Forms
             InitializeComponent();
         }
 
-        public CalibrationInfo SelectedCalibration
-        {
-            get { return (CalibrationInfo)this.treeViewCalibrations.SelectedNode.Tag; }
-        }
+        /// <summary>
+        /// The calibration chosen, kept on selection: Mono's TreeView has no SelectedNode once the
+        /// closed dialog's handle is gone
+        /// </summary>
+        public CalibrationInfo SelectedCalibration { get; private set; }
 
         /// <summary>
         /// Lists the licence's containers and their calibrations. A null licence (offline) leaves
@@ -56,6 +57,10 @@ namespace HydraFlash.Forms
         {
             // Only calibration nodes carry a Tag, so a container can't be chosen.
             this.buttonOK.Enabled = e.Node.Tag is CalibrationInfo;
+            if (this.buttonOK.Enabled)
+            {
+                this.SelectedCalibration = (CalibrationInfo)e.Node.Tag;
+            }
         }
 
         #region Designer generated code
