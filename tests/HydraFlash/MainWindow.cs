@@ -30,7 +30,12 @@ namespace HydraFlash.Tests.App
         public readonly FormMain Form;
 
         /// <summary>Opens the window on a chip with the flash image given (null: blank) and the marks given ("ignition", "unplugged").</summary>
-        public MainWindow(byte[] flash = null, params string[] marks)
+        public MainWindow(byte[] flash = null, params string[] marks) : this(null, flash, marks)
+        {
+        }
+
+        /// <summary>The same against the vendor server stand-in given (null: the address that refuses at once).</summary>
+        public MainWindow(Online.VendorServer server, byte[] flash, params string[] marks)
         {
             Directory.CreateDirectory(Chip);
             Environment.SetEnvironmentVariable("HYDRA_CHIP_DIR", Chip);
@@ -42,7 +47,15 @@ namespace HydraFlash.Tests.App
             {
                 Mark(mark, true);
             }
-            Properties.Settings.Default.AlternateIP = "127.0.0.1:1";
+            if (server == null)
+            {
+                Properties.Settings.Default.AlternateIP = "127.0.0.1:1";
+            }
+            else
+            {
+                // The settings upgrade at load would reload the server's unsaved address.
+                Properties.Settings.Default.RequiresUpgrade = false;
+            }
             // Worker completions come back to this thread, as to the program's UI thread.
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Modals = new Modals();
