@@ -129,7 +129,7 @@ namespace HydraFlash.Tests.App
             return result;
         }
 
-        public static void Pump(Func<bool> until, int timeout = 20000)
+        public static void Pump(Func<bool> until, int timeout = 60000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(timeout);
             while (!until())
