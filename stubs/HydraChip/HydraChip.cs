@@ -18,8 +18,8 @@ using Microsoft.Win32.SafeHandles;
 namespace DRAVERIX.Hardware.Win32
 {
     /// <summary>
-    /// The simulated chip: answers each request as it arrives and sends its status every
-    /// StatusInterval once the host has read its information.
+    /// The simulated chip: answers each request as it arrives and, in normal mode, sends its
+    /// status every StatusInterval.
     /// </summary>
     internal sealed class HydraChip
     {
@@ -61,7 +61,6 @@ namespace DRAVERIX.Hardware.Win32
         private readonly int[] stats = new int[8];
         private string path;
         private bool boot;
-        private bool reporting;
         private DateTime connected;
         private byte[] message;
         private int messageLen;
@@ -207,7 +206,6 @@ namespace DRAVERIX.Hardware.Win32
         {
             boot = bootMode;
             path = string.Format(@"\\?\hid#vid_c1b7&pid_{0:x4}#hydra#{1}", ProductId, Interlocked.Increment(ref enumerations));
-            reporting = false;
             message = null;
             connected = DateTime.Now;
             Array.Clear(stats, 0, stats.Length);
@@ -221,7 +219,7 @@ namespace DRAVERIX.Hardware.Win32
                 {
                     path = null;
                 }
-                if (path != null && reporting)
+                if (path != null && !boot)
                 {
                     Send(0, (int)DRAVERIXCommand.GetStatus, false, new byte[] { (byte)(File.Exists(Combine("ignition")) ? 1 : 0) });
                 }
@@ -312,9 +310,6 @@ namespace DRAVERIX.Hardware.Win32
             switch ((DRAVERIXCommand)command)
             {
                 case DRAVERIXCommand.GetInformation:
-                    // The status reports start once the host knows the chip, so they cannot be
-                    // taken for the platform reply that shares their command code.
-                    reporting = true;
                     byte[] reply = new byte[28];
                     Buffer.BlockCopy(new int[] { 0, Version, MemorySize, BlockCount, PositionSize, PositionOffset, PositionCount }, 0, reply, 0, 28);
                     return reply;
