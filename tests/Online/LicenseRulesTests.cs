@@ -1,4 +1,5 @@
 using System.Linq;
+using HydraFlash.Tests.App;
 using Xunit;
 
 namespace HydraFlash.Tests.Online
@@ -13,6 +14,7 @@ namespace HydraFlash.Tests.Online
         [Fact]
         public void LicenseTextGivesCustomerContainersAndOptions()
         {
+            using (new OnlineJobTests.KeptRegistration())
             using (var server = new VendorServer())
             {
                 server.Put("_cal256k/_all_files_v1.txt", StandardList);
@@ -49,6 +51,16 @@ namespace HydraFlash.Tests.Online
                 Assert.Equal(3, license.LocalBurnCount);
                 Assert.Equal("Hello", license.Message);
                 Assert.Equal(42, license.UserID);
+
+                // The window saves and reloads the licence's registration, and a new start loads it again.
+                using (var window = new MainWindow(server, null, "unplugged"))
+                {
+                    window.Form.ProcessReceivedLicense(license);
+                }
+                var saved = new UserRegistration();
+                saved.Load();
+                UserRegistrationOptions options = saved.Options;
+                Assert.Equal(((int?)42, true, true, true, true, true, (short)3), (saved.ID, options.IncludeLocal, options.IncludeBIN, options.AllowRead, options.Engineer, options.ExpandedLibrary, options.LocalCount));
             }
         }
 

@@ -289,7 +289,7 @@ namespace HydraFlash.Tests.Online
         }
 
         /// <summary>Keeps the saved registration, which the run's tests share, and puts it back.</summary>
-        sealed class KeptRegistration : IDisposable
+        internal sealed class KeptRegistration : IDisposable
         {
             const string Key = @"SOFTWARE\DRAVERIX\HydraFlash\Registration";
             readonly Dictionary<string, object> values = new Dictionary<string, object>();

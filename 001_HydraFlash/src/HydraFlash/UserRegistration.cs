@@ -93,7 +93,7 @@ namespace HydraFlash
 
         private static string GetSerial()
         {
-            byte[] buff = Registry.GetValue(registrationKey, "Serial", null) as byte[];
+            byte[] buff = (Registry.GetValue(registrationKey, "Serial", null) as byte[])?.Clone() as byte[];
 
             if ((buff != null) && (buff.Length > 0))
             {
@@ -147,7 +147,7 @@ namespace HydraFlash
         private static UserRegistrationOptions ReadOptions(int id)
         {
             // Read the options (encrypted under universal key)
-            byte[] options = Registry.GetValue(registrationKey, "Options", null) as byte[];
+            byte[] options = (Registry.GetValue(registrationKey, "Options", null) as byte[])?.Clone() as byte[];
 
             if (options != null)
             {
