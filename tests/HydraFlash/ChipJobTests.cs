@@ -160,7 +160,10 @@ namespace HydraFlash.Tests.App
                 File.WriteAllBytes(window.State("new.bin"), MainWindow.Pattern(32768, 4));
                 window.Position("CalibrationDropped", 2, window.State("new.bin"));
                 window.Call("toolStripButtonProgram_Click", null, EventArgs.Empty);
+                // The window takes no input while the chip is programmed.
+                Assert.False(window.Form.Enabled);
                 MainWindow.Pump(() => window.List.GetCalibrations()[2]?.Programmed == true);
+                Assert.True(window.Form.Enabled);
                 Assert.Equal(new[] { null, "one.efu", "new.bin" }, Enumerable.Range(0, 3).Select(p => Hardware.GetCalibrationInfo(p)?.FileName));
                 Assert.Equal(new[] { true, false, false }, Hardware.ReadCalibrationHeaders().Take(3).Select(h => h.IsBlank));
                 Assert.False(program.Enabled);

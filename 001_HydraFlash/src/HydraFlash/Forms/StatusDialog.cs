@@ -4,8 +4,8 @@ using System.Windows.Forms;
 namespace HydraFlash.Forms
 {
     /// <summary>
-    /// Non-modal progress window of the programming and reading operations. Only one is shown at a
-    /// time; its static methods act on it from the UI thread.
+    /// Progress window of the programming and reading operations; its owner is disabled while it is
+    /// shown. Only one is shown at a time; its static methods act on it from the UI thread.
     /// </summary>
     internal class StatusDialog : Form
     {
@@ -38,6 +38,8 @@ namespace HydraFlash.Forms
                 dialog = new StatusDialog();
                 dialog.Location = new Point(owner.Left + (owner.Width - dialog.Width) / 2, owner.Top + (owner.Height - dialog.Height) / 2);
                 ((Form)dialog).Show(owner);
+                // The owner takes no input while the operation runs.
+                owner.Enabled = false;
             }
         }
 
@@ -69,6 +71,7 @@ namespace HydraFlash.Forms
         {
             if (dialog != null)
             {
+                dialog.Owner.Enabled = true;
                 dialog.Close();
                 dialog = null;
             }
