@@ -22,7 +22,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
         return full if full.startswith(ROOT + os.sep) else None
 
     def refused(self):
-        if any(part in self.path for part in LICENCE_REQUESTS):
+        path = urllib.parse.unquote(urllib.parse.urlsplit(self.path).path)
+        if any(part in path for part in LICENCE_REQUESTS):
             self.send_error(403, "Licence refused")
             return True
         return False
