@@ -51,7 +51,7 @@ namespace HydraFlash.Tests.App
                 window.Call("toolStripMenuItemHardwareInfo_Click", null, EventArgs.Empty);
                 Assert.Same(Hardware.GetInfo(), shown);
                 window.Call("toolStripButtonAbout_Click", null, EventArgs.Empty);
-                Assert.Equal("Version " + Application.ProductVersion, shown);
+                Assert.Equal("Version 1.0.0", shown);
 
                 window.Call("toolStripMenuItemOptions_Click", null, EventArgs.Empty);
                 Properties.Settings.Default.Reload();
