@@ -16,14 +16,15 @@ LICENCE_REQUESTS = ("/_activation/", "/license.draverix", "/banned.draverix", "/
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
+    def request_path(self):
+        return urllib.parse.unquote(urllib.parse.urlsplit(self.path).path)
+
     def local_path(self):
-        path = urllib.parse.unquote(urllib.parse.urlsplit(self.path).path)
-        full = os.path.realpath(os.path.join(ROOT, path.lstrip("/")))
+        full = os.path.realpath(os.path.join(ROOT, self.request_path().lstrip("/")))
         return full if full.startswith(ROOT + os.sep) else None
 
     def refused(self):
-        path = urllib.parse.unquote(urllib.parse.urlsplit(self.path).path)
-        if any(part in path for part in LICENCE_REQUESTS):
+        if any(part in self.request_path() for part in LICENCE_REQUESTS):
             self.send_error(403, "Licence refused")
             return True
         return False
