@@ -28,7 +28,8 @@ namespace HydraFlash.Tests.App
             byte[] flash = MainWindow.Flash(
                 (0, MainWindow.Image(new CalibrationHeader() { ECUType = ECUTypes.E38, Source = CalibrationSource.File, FileName = "local.efu", UserID = 7, Date = date }, 1)),
                 (5, MainWindow.Image(new CalibrationHeader() { ECUType = 3, Source = CalibrationSource.Web, FileName = "AY428_KND_SS_190_d_18.bin", Date = date }, 2)),
-                (7, broken));
+                (7, broken),
+                (9, MainWindow.Image(new CalibrationHeader() { FileName = "", Date = date }, 4)));
 
             // The ignition is off: the key-position wait passes and the headers are read.
             using (MainWindow window = new MainWindow(flash))
@@ -37,8 +38,10 @@ namespace HydraFlash.Tests.App
                 Assert.Equal(("local.efu", CalibrationSource.File, 7, date, true, true), (local.FileName, local.Source, local.UserID, local.Date, local.PATS, local.Programmed));
                 CalibrationInfo web = Hardware.GetCalibrationInfo(5).Value;
                 Assert.Equal(("AY428_KND", CalibrationSource.Web, false), (web.HexName, web.Source, web.PATS));
+                // A header with no file name is read as a calibration with an empty name.
+                Assert.Equal("", Hardware.GetCalibrationInfo(9).Value.FileName);
                 // Blank positions and the one whose header fails its CRC hold nothing.
-                Assert.All(Enumerable.Range(0, 15).Except(new[] { 0, 5 }), p => Assert.Null(Hardware.GetCalibrationInfo(p)));
+                Assert.All(Enumerable.Range(0, 15).Except(new[] { 0, 5, 9 }), p => Assert.Null(Hardware.GetCalibrationInfo(p)));
                 Assert.Equal(Enumerable.Range(0, 15).Select(p => Hardware.GetCalibrationInfo(p)?.FileName), window.List.GetCalibrations().Select(c => c?.FileName));
                 Assert.Equal("Hydra S/N: " + MainWindow.Serial, window.Get<ToolStripStatusLabel>("toolStripStatusLabelChipSerial").Text);
                 Assert.Equal("Standard Library Loaded Successfully", window.Get<ToolStripStatusLabel>("toolStripStatusLabelMsg").Text);
@@ -200,6 +203,13 @@ namespace HydraFlash.Tests.App
                 window.Position("SaveClicked", 4);
                 MainWindow.Pump(() => File.Exists(saved));
                 Assert.Equal(image, File.ReadAllBytes(saved));
+
+                // A read that fails, here as the chip is pulled out, is reported and saves nothing.
+                string failed = window.State("failed.bin");
+                window.Modals.Answer = form => { window.Mark("unplugged", true); return Modals.File(failed)(form); };
+                window.Position("SaveClicked", 4);
+                MainWindow.Pump(() => window.Modals.Saw("Error: An error occurred while reading the calibration"));
+                Assert.False(File.Exists(failed));
             }
         }
 
@@ -221,6 +231,14 @@ namespace HydraFlash.Tests.App
                 MainWindow.Pump(() => window.Modals.Saw("ECU Calibration ID"));
                 Assert.True(window.Modals.Saw("ECU Calibration ID: The calibration in the ECU was identified as HCSIM001.HEX"));
                 Assert.Equal(File.ReadAllBytes(window.State("ecu.bin")), File.ReadAllBytes(saved));
+
+                // An image with none of the three markers is searched for the bytes 0 to 7, and the
+                // ID follows them after one byte.
+                byte[] ecu = Enumerable.Repeat((byte)0xFF, 0x40000).ToArray();
+                Enumerable.Range(0, 8).Select(b => (byte)b).ToArray().CopyTo(ecu, 0x1000);
+                Encoding.ASCII.GetBytes("HCSIM002").CopyTo(ecu, 0x1009);
+                window.Call("readECUWorker_RunWorkerCompleted", new System.ComponentModel.BackgroundWorker(), new System.ComponentModel.RunWorkerCompletedEventArgs(ecu, null, false));
+                Assert.True(window.Modals.Saw("identified as HCSIM002.HEX"));
 
                 window.Mark("ignition", false);
                 MainWindow.Pump(() => !readECU.Enabled);

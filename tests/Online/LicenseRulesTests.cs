@@ -71,6 +71,7 @@ namespace HydraFlash.Tests.Online
         [InlineData("AY428_KND_190SL75.efu", "AY428_KND", 190, "75 MPH Speed Limiter")]
         [InlineData("AY428_KND_190SPHS2.efu", "AY428_KND", 190, "Sled Pull - Gear 2 Locked w/Hybrid Shift Strategy")]
         [InlineData("AY428_KND_190ZZ.efu", "AY428_KND", 190, "Unknown Format - ZZ")]
+        [InlineData("AY428_KND_190_P_18.efu", "AY428_KND", 190, "Performance")]
         public void FileNameGivesHexNameHPAndDescription(string fileName, string hexName, int hp, string description)
         {
             Assert.Equal(hexName, CalibrationFileNameParser.GetHexName(fileName));

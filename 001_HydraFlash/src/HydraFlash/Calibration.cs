@@ -73,7 +73,7 @@ namespace HydraFlash
                 header.FileName = System.Text.Encoding.ASCII.GetString(data, 22, 96);
                 if (!string.IsNullOrEmpty(header.FileName))
                     header.FileName = header.FileName.Replace("\0", "");
-                if (header.FileName[0] == (char)0x3F) // check for ?
+                if (header.FileName.Length > 0 && header.FileName[0] == (char)0x3F) // check for ?
                 {
                     header.FileName = header.FileName.Replace("?", "");
                     header.FileName = "**Undefined**";
@@ -96,7 +96,9 @@ namespace HydraFlash
             BitConverter.GetBytes(ChipID).CopyTo(data, 6);
             BitConverter.GetBytes(UserID).CopyTo(data, 10);
             BitConverter.GetBytes(Date.ToOADate()).CopyTo(data, 14);
-            Encoding.ASCII.GetBytes(FileName).CopyTo(data, 22);
+            // The name field holds 96 bytes, up to the CRC at 118; a longer name is cut there.
+            byte[] name = Encoding.ASCII.GetBytes(FileName);
+            Array.Copy(name, 0, data, 22, Math.Min(name.Length, 96));
             CRC32 hash = new CRC32();
             foreach (byte n in hash.ComputeHash(data, 0, 118))
             {

@@ -40,7 +40,7 @@ namespace HydraFlash
 
             if (fileNameParts.Length > 0)
             {
-                if (fileNameParts[0].Length <= 5)
+                if (fileNameParts[0].Length <= 5 && fileNameParts.Length > 1)
                 {
                     return string.Format("{0}_{1}", fileNameParts[0], fileNameParts[1]);
                 }
@@ -77,6 +77,12 @@ namespace HydraFlash
         {
             int hexNameSize = GetHexNameSize(fileName);
 
+            // A name with no part after the hex name has no HP
+            if (hexNameSize + 1 >= fileName.Length)
+            {
+                return null;
+            }
+
             // Strip off the first part of the filename
             //    AY428_AXC_190_D_18.bin -> 190_D_18.bin
 
@@ -110,6 +116,12 @@ namespace HydraFlash
             int hpTextSize = GetHPTextSize(fileName);
 
             int operationNameStart = hexNameSize + hpTextSize;
+
+            // Skip the separator after a separate HP (AY428_KND_190_P_18.efu)
+            if (hpTextSize > 0 && operationNameStart + 1 < fileName.Length && fileName[operationNameStart + 1] == '_')
+            {
+                operationNameStart++;
+            }
 
             if (operationNameStart < fileName.Length)
             {

@@ -395,7 +395,7 @@ namespace HydraFlash
 					string date = (GetCalibrationInfo(position)?.Date)?.ToString("yyyy-MM-dd") ?? "";
 
 					WebServer.DownloadString(WebServer.GetURL("http://vendor.example/hydra/downloads/tunes_add.draverix?sn=" + globals.ChipSerial));
-					WebServer.DownloadString(WebServer.GetURL(string.Format("http://vendor.example/hydra/downloads/tunes_update.draverix?sn={0}&pos={1}&file={2}&date={3}", globals.ChipSerial, position + 1, filename, date)));
+					WebServer.DownloadString(WebServer.GetURL(string.Format("http://vendor.example/hydra/downloads/tunes_update.draverix?sn={0}&pos={1}&file={2}&date={3}", globals.ChipSerial, position + 1, Uri.EscapeDataString(filename), date)));
 				}
 				catch (Exception e)
 				{

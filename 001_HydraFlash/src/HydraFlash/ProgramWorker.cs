@@ -64,8 +64,8 @@ namespace HydraFlash
                 {
                     status.PositionsToProcess = 1;
                     status.ProcessingPosition = 0;
-                    ProcessPosition(position, calibrations[0]);
-                    processedPositions.Add(position);
+                    if (ProcessPosition(position, calibrations[0]))
+                        processedPositions.Add(position);
                 }
                 else
                 {

@@ -880,10 +880,13 @@ namespace HydraFlash.Forms
                     // clipped to the printable area.
                     pd.PrintPage += new System.Drawing.Printing.PrintPageEventHandler((sender1, e1) =>
                     {
-                        e1.Graphics.DrawString(m_TEXTTITLE, new Font("Arial", 12),
-                            new SolidBrush(Color.Black),
-                            new RectangleF(0, 0, pd.DefaultPageSettings.PrintableArea.Width,
-                                pd.DefaultPageSettings.PrintableArea.Height));
+                        using (Font font = new Font("Arial", 12))
+                        {
+                            e1.Graphics.DrawString(m_TEXTTITLE, font,
+                                Brushes.Black,
+                                new RectangleF(0, 0, pd.DefaultPageSettings.PrintableArea.Width,
+                                    pd.DefaultPageSettings.PrintableArea.Height));
+                        }
                     });
                     try
                     {
@@ -891,9 +894,14 @@ namespace HydraFlash.Forms
                     }
                     catch (Exception ex1)
                     {
-                        throw new Exception("A printing error occurred", ex1);
+                        MessageBox.Show("A printing error occurred\r\n\r\nDetails:\r\n" + ex1.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }
+                    finally
+                    {
+                        pd.Dispose();
                     }
                 }
+                printDialog.Dispose();
             }
         }
 
@@ -1859,6 +1867,11 @@ namespace HydraFlash.Forms
                 // may run at a time, or a second read would overwrite the target path.
                 File.WriteAllBytes(this.receiveFileName, data);
             }
+            else
+            {
+                this.SetStatusText("Reading calibration error");
+                MessageBox.Show("An error occurred while reading the calibration\r\n\r\nDetails:\r\n" + e.Error.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
             (sender as BackgroundWorker).Dispose();
 
             this.RefreshEnables();
@@ -1924,13 +1937,14 @@ namespace HydraFlash.Forms
                 }
                 else
                 {
+                    // Otherwise the ID follows the bytes 0 to 7 after one byte.
                     for (int i = 0; i < 57344; i++ )
                     {
                         int checkVal = 0;
-                        for (; i < 8; i++) {
-                            if (data[checkVal] != checkVal) break;
-                            startByte = i+9;
+                        for (; checkVal < 8; checkVal++) {
+                            if (data[i + checkVal] != checkVal) break;
                         }
+                        if (checkVal == 8) startByte = i+9;
                         if (startByte != 0) break;                        
                     }
                 }
