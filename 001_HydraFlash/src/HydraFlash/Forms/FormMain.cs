@@ -870,26 +870,26 @@ namespace HydraFlash.Forms
                     // A form feed ends the page text.
                     m_TEXTTITLE += "\f";
                     var pd = new System.Drawing.Printing.PrintDocument();
-                    pd.OriginAtMargins = true;
-                    pd.DefaultPageSettings.Margins.Top = 50;
-                    pd.DefaultPageSettings.Margins.Left = 50;
-                    pd.DefaultPageSettings.Margins.Right = 50;
-                    pd.DefaultPageSettings.Margins.Bottom = 50;
-                    pd.PrinterSettings = printDialog.PrinterSettings;
-                    // All text is drawn on a single page with no continuation. Longer content is
-                    // clipped to the printable area.
-                    pd.PrintPage += new System.Drawing.Printing.PrintPageEventHandler((sender1, e1) =>
-                    {
-                        using (Font font = new Font("Arial", 12))
-                        {
-                            e1.Graphics.DrawString(m_TEXTTITLE, font,
-                                Brushes.Black,
-                                new RectangleF(0, 0, pd.DefaultPageSettings.PrintableArea.Width,
-                                    pd.DefaultPageSettings.PrintableArea.Height));
-                        }
-                    });
                     try
                     {
+                        pd.OriginAtMargins = true;
+                        pd.DefaultPageSettings.Margins.Top = 50;
+                        pd.DefaultPageSettings.Margins.Left = 50;
+                        pd.DefaultPageSettings.Margins.Right = 50;
+                        pd.DefaultPageSettings.Margins.Bottom = 50;
+                        pd.PrinterSettings = printDialog.PrinterSettings;
+                        // All text is drawn on a single page with no continuation. Longer content is
+                        // clipped to the printable area.
+                        pd.PrintPage += new System.Drawing.Printing.PrintPageEventHandler((sender1, e1) =>
+                        {
+                            using (Font font = new Font("Arial", 12))
+                            {
+                                e1.Graphics.DrawString(m_TEXTTITLE, font,
+                                    Brushes.Black,
+                                    new RectangleF(0, 0, pd.DefaultPageSettings.PrintableArea.Width,
+                                        pd.DefaultPageSettings.PrintableArea.Height));
+                            }
+                        });
                         pd.Print();
                     }
                     catch (Exception ex1)
