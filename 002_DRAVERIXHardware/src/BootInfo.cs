@@ -104,9 +104,9 @@ namespace DRAVERIX.Hardware
                 long requiredLength = 16L + 4L * sectorSizeCount;
                 if (sectorSizeCount > 0 && sectorAssignmentsCols > 0)
                 {
-                    // Reads stop at the last class's last column, so the minimum is 16 + 4n + 4(n
-                    // + cols - 1); e.g. 3 classes and 2 columns need 16 + 12 + 16 = 44 bytes.
-                    requiredLength = 16L + 8L * sectorSizeCount + 4L * sectorAssignmentsCols - 4L;
+                    // Each class has a row of cols words, so the minimum is 16 + 4n + 4n * cols;
+                    // e.g. 3 classes and 2 columns need 16 + 12 + 24 = 52 bytes.
+                    requiredLength = 16L + 4L * sectorSizeCount + 4L * sectorSizeCount * sectorAssignmentsCols;
                 }
                 if (requiredLength > data.Length)
                 {
@@ -123,9 +123,8 @@ namespace DRAVERIX.Hardware
                 {
                     for (int col = 0; col < sectorAssignmentsCols; col++)
                     {
-                        // Each class's row starts one word after the previous one, so rows
-                        // overlap: class j column c reads the same word as class j+1 column c-1.
-                        sectorAssignments[sectorSizeOrdinal, col] = BitConverter.ToInt32(data, 16 + (4 * sectorSizeCount) + (sectorSizeOrdinal * 4) + (col * 4));
+                        // Each class's row of columns follows the previous class's row.
+                        sectorAssignments[sectorSizeOrdinal, col] = BitConverter.ToInt32(data, 16 + (4 * sectorSizeCount) + (sectorSizeOrdinal * sectorAssignmentsCols * 4) + (col * 4));
                     }
                 }
 

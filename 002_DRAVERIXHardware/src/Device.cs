@@ -117,8 +117,7 @@ namespace DRAVERIX.Hardware
         /// </summary>
         ~Device()
         {            
-            // The finalizer also disconnects and disposes the port; Dispose(true) does not
-            // suppress it, so the Disposed flag is what prevents a second run.
+            // The port is managed and finalized on its own, so the finalizer releases nothing here.
             Dispose(false);            
         }
 
@@ -258,7 +257,7 @@ namespace DRAVERIX.Hardware
         /// </param>
         protected virtual void Dispose(bool disposing)
         {
-            if (!Disposed)
+            if (!Disposed && disposing)
             {                
                 // Disconnect runs before the port is released, so ConnectedChanged can still fire
                 // while Port is valid.
@@ -278,6 +277,7 @@ namespace DRAVERIX.Hardware
         public void Dispose()
         {
             Dispose(true);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -310,7 +310,7 @@ namespace DRAVERIX.Hardware
                     Port.Connect();
                     
                     // ReadInfo returns null when there is no reply or a short one. Connected then
-                    // stays false, but the port is left open.
+                    // stays false and Info goes back to its default, but the port is left open.
                     Info = ReadInfo();
                     if (Info != null)
                     {
@@ -330,6 +330,7 @@ namespace DRAVERIX.Hardware
                     }
                     else
                     {
+                        Info = new DeviceInfo();
                         Connected = false;
                     }
                 }
@@ -487,7 +488,7 @@ namespace DRAVERIX.Hardware
         private void ContinueReceivingMessage(HidReport report)
         {
             // Read routing
-            ushort routing = BitConverter.ToUInt16(report.Data, 1);
+            short routing = BitConverter.ToInt16(report.Data, 1);
             // Follow-on reports carry only routing and sequence, and data starts at 5. The
             // sequence byte is not checked.
             if (receivingMesssage.Routing == routing)

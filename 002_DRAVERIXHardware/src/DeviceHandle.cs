@@ -50,9 +50,8 @@ namespace DRAVERIX.Hardware
         /// <returns>A 32-bit signed integer hash code.</returns>
         public override int GetHashCode()
         {
-            // The hash is per reference and ignores Path, so equal handles can hash differently in
-            // a hash set.
-            return base.GetHashCode();
+            // Equal handles have equal paths, so the hash comes from the path.
+            return Path == null ? 0 : Path.GetHashCode();
         }
 
         /// <summary>
@@ -62,10 +61,10 @@ namespace DRAVERIX.Hardware
         /// <returns>true if the specified device is equal to the current device; otherwise, false.</returns>
         public bool Equals(DeviceHandle handle)
         {
-            // A null handle throws instead of returning false.
+            // No handle equals null.
             if (handle == null)
             {
-                throw new ArgumentNullException();
+                return false;
             }
             // Handles are equal when their paths match; Index is ignored.
             return Path == handle.Path;

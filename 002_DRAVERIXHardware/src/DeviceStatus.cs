@@ -49,10 +49,10 @@ namespace DRAVERIX.Hardware
         /// <returns>true if the specified status is equal to the current status; otherwise, false.</returns>
         public bool Equals(DeviceStatus status)
         {
-            // Unlike the usual Equals contract, a null argument throws instead of returning false.
+            // No status equals null.
             if (status == null)
             {
-                throw new ArgumentNullException();
+                return false;
             }
             return ECUPower == status.ECUPower;
         }
@@ -63,9 +63,8 @@ namespace DRAVERIX.Hardware
         /// <returns>A 32-bit signed integer hash code.</returns>
         public override int GetHashCode()
         {
-            // The hash is per reference, so two equal statuses may hash differently and will not
-            // match as dictionary keys.
-            return base.GetHashCode();
+            // Equal statuses have the same ECUPower, so the hash comes from it.
+            return ECUPower.GetHashCode();
         }
 
         /// <summary>

@@ -359,8 +359,12 @@ namespace DRAVERIX.Hardware
 
                             // Add received report to collection.
                             reports.Add(report);
-                            // History grows for every report and is never trimmed.
+                            // History keeps the last 512 reports, as many as the driver's input ring.
                             reportHistory.Add(report);
+                            if (reportHistory.Count > 512)
+                            {
+                                reportHistory.RemoveAt(0);
+                            }
                             index += ReportSize;
                         }
 

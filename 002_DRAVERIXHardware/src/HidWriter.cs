@@ -334,6 +334,10 @@ namespace DRAVERIX.Hardware
 
                                     case Win32.Kernel32.WAIT_OBJECT_0 + 1:
                                         this.terminateThread = true;
+                                        // The pending write is cancelled and waited for, so the handle and
+                                        // the native overlap are not released while the driver uses them.
+                                        Win32.Kernel32.CancelIo(this.fileHandle);
+                                        Win32.Kernel32.GetOverlappedResult(this.fileHandle, this.nonManagedOverlapped, ref numberOfBytesWritten, true);
                                         break;
 
                                     case Win32.Kernel32.WAIT_TIMEOUT:
@@ -350,8 +354,11 @@ namespace DRAVERIX.Hardware
 
                         processedCount += reportsPerRequest;
 
-                        // Raise events.
-                        this.OnReportSent(sentReports.ToArray());
+                        // Raise events for the reports that were written.
+                        if (writeOk)
+                        {
+                            this.OnReportSent(sentReports.ToArray());
+                        }
                     }
                 }
                 else

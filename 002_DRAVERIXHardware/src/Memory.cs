@@ -64,8 +64,7 @@ namespace DRAVERIX.Hardware
         /// <returns>Block of specified address.</returns>
         public MemoryBlock GetBlock(int address)
         {
-            // Returns null when no block matches. Contains includes EndAddress, so a block's end
-            // address also counts as inside it.
+            // Returns null when no block matches.
             return this.Blocks.FirstOrDefault(s => s.Contains(address));
         }
 

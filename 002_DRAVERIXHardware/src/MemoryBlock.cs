@@ -104,9 +104,9 @@ namespace DRAVERIX.Hardware
         /// <returns><c>true</c> when the block contains the memory address; otherwise <c>false</c>.</returns>
         public bool Contains(int address)
         {
-            // Both ends are inclusive, so the address equal to EndAddress also matches, and an
-            // empty block matches its own start address.
-            return address >= this.Address && address <= this.EndAddress;
+            // EndAddress is the first address after the block, so it is not contained, and an
+            // empty block contains no address.
+            return address >= this.Address && address < this.EndAddress;
         }
     }
 }

@@ -151,7 +151,7 @@ namespace DRAVERIX.Hardware
                         if (filter.Process(msg))
                         {
                             filter.ProcessHit = true;
-                            // Matches pile up across Process calls; Reset does not clear them.
+                            // Matches pile up across Process calls until Reset clears them.
                             this.messages.Add(msg);
                         }
                     }
@@ -195,9 +195,10 @@ namespace DRAVERIX.Hardware
         {
             lock (this.syncRoot)
             {
-                // The event and the filter flags are reset together under the lock, so Process
-                // cannot see a half-reset listener.
+                // The event, the filter flags and the matches are reset together under the lock, so
+                // Process cannot see a half-reset listener.
                 this.resetEvent.Reset();
+                this.messages.Clear();
                 foreach (var filter in this.filters)
                 {
                     filter.ProcessHit = false;
@@ -216,7 +217,7 @@ namespace DRAVERIX.Hardware
             {
                 lock (this.syncRoot)
                 {
-                    // Returns the oldest stored match, which may come from before the last Reset.
+                    // Returns the oldest match since the last Reset.
                     return this.messages.FirstOrDefault();
                 }
             }

@@ -223,12 +223,55 @@ namespace HydraFlash.Tests.Hardware
         }
 
         [Fact]
-        public void BootInfoShorterThanItsSectorTableIsRejected()
+        public void ADeviceTakesRepliesOfAnyRoutingAndStillSendsAfterAnUnansweredConnect()
         {
-            // 16 sectors in 1 size class over 1 bitmap column need 24 bytes.
-            byte[] data = new byte[20];
-            Buffer.BlockCopy(new int[] { 0x4000, 16, 1, 1, 0x4000 }, 0, data, 0, 20);
-            Assert.Throws<DeviceValidationException>(() => BootInfo.FromBinary(data));
+            DeviceHandle handle = Plug();
+            byte[] data = Pattern(100, 8);
+            port.Write(handle, 0x40000, data);
+            using (Device device = new Device(new HidAttributes() { Path = handle.Path }, DeviceMode.Normal))
+            {
+                Assert.True(device.Connect());
+                // The chip answers with the request's routing, here with its top bit set, in two reports.
+                UsbMessage read = new UsbMessage(226, BitConverter.GetBytes(0x40000).Concat(BitConverter.GetBytes(100)).ToArray()) { Routing = -2 };
+                Assert.Equal(data, device.Transfer(read, 226, Wait).Data.Skip(1));
+
+                // Pulled out, the chip answers nothing: connecting fails, and a request then gets no reply.
+                device.Disconnect();
+                Mark("unplugged", true);
+                Assert.False(Next().Connected);
+                Assert.False(device.Connect());
+                Assert.Null(device.Transfer(new UsbMessage(225), 225, 100));
+            }
+        }
+
+        [Fact]
+        public void EqualHandlesAndStatusesMatchInSetsAndNoneEqualsNull()
+        {
+            Assert.Single(new HashSet<DeviceHandle>() { new DeviceHandle() { Path = "a", Index = 1 }, new DeviceHandle() { Path = "a", Index = 2 } });
+            Assert.False(new DeviceStatus().Equals((DeviceStatus)null));
+        }
+
+        [Fact]
+        public void AResetListenerWaitsForItsNextMessage()
+        {
+            UsbMessageListener listener = new UsbMessageListener(ListenerWaitType.One, 226);
+            listener.Process(new[] { new UsbMessage(226) });
+            listener.Reset();
+            Assert.Null(listener.WaitOne(0));
+            UsbMessage next = new UsbMessage(226);
+            listener.Process(new[] { next });
+            Assert.Same(next, listener.WaitOne(0));
+        }
+
+        [Fact]
+        public void BootInfoIsReadClassByClassAndRejectedWhenShorterThanItsSectorTable()
+        {
+            // 40 sectors over 2 bitmap columns: sectors 0 to 31 of 16 KiB, then 32 to 39 of 64 KiB.
+            byte[] data = new byte[40];
+            Buffer.BlockCopy(new int[] { 0x4000, 40, 2, 2, 0x4000, 0x10000, -1, 0, 0, 0xFF }, 0, data, 0, 40);
+            SectorDescriptor sector = BootInfo.FromBinary(data).Sectors[33];
+            Assert.Equal((0x90000, 0x10000), (sector.Address, sector.Size));
+            Assert.Throws<DeviceValidationException>(() => BootInfo.FromBinary(data.Take(36).ToArray()));
         }
 
         private void Open()
