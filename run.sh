@@ -37,8 +37,8 @@ test)
     ;;
 start)
     install
-    dotnet build 001_HydraFlash/HydraFlash.csproj -nologo -v q
-    exe=$PWD/001_HydraFlash/bin/Debug/net48/HydraFlash.exe
+    dotnet build HydraFlash/HydraFlash.csproj -nologo -v q
+    exe=$PWD/HydraFlash/bin/Debug/net48/HydraFlash.exe
     port=${HYDRA_VENDOR_PORT:-8093}
     python3 stubs/vendor_server.py "${HYDRA_VENDOR_DIR:-/tmp/HydraVendor}" "$port" &
     trap 'kill $!' EXIT
