@@ -166,7 +166,7 @@ namespace HydraFlash.Tests.Hardware
             // Gone, back in boot mode, gone, back in normal mode.
             var modes = Enumerable.Range(0, 4).Select(i => Next()).ToArray();
             Assert.Equal(new[] { false, true, false, true }, modes.Select(c => c.Connected));
-            Assert.Equal(DeviceMode.Updater, modes[1].Mode);
+            Assert.Equal(DeviceMode.Boot, modes[1].Mode);
             Assert.Equal(DeviceMode.Normal, modes[3].Mode);
         }
 

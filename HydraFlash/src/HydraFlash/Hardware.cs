@@ -81,11 +81,11 @@ namespace HydraFlash
 			{
 				if (port.IsDeviceConnected(e.Handle))
 				{
-					if (port.GetDeviceMode(e.Handle) == DeviceMode.Normal || port.GetDeviceMode(e.Handle) == DeviceMode.Updater)
+					if (port.GetDeviceMode(e.Handle) == DeviceMode.Normal || port.GetDeviceMode(e.Handle) == DeviceMode.Boot)
 					{
 						handle = e.Handle;
 
-						if (port.GetDeviceMode(e.Handle) == DeviceMode.Updater)
+						if (port.GetDeviceMode(e.Handle) == DeviceMode.Boot)
 						{
 							BootMode = true;
 						}
@@ -193,7 +193,7 @@ namespace HydraFlash
 
 					break;
 				
-				case DeviceMode.Updater:
+				case DeviceMode.Boot:
 					
 					Connected = true;
 					OnConnectedChanged();
@@ -366,7 +366,7 @@ namespace HydraFlash
 					ret = deviceStatus.ECUPower;
 					break;
 			
-				case DeviceMode.Updater:
+				case DeviceMode.Boot:
 				
 					ret = false;
 					break;
