@@ -61,7 +61,7 @@ namespace DRAVERIX.Hardware
 
             // send the request and get the reply
             var reply = Transfer(request, request.Command, 1000);
-            if (reply != null && reply.Size == 28)
+            if (reply != null && reply.Size == HardwareInfo.BinarySize)
             {
                 // parse the hardware info from the data of the reply
                 return HardwareInfo.FromBinary(reply.Data);

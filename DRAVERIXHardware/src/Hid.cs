@@ -19,9 +19,8 @@ namespace DRAVERIX.Hardware
 
         public static Win32.Hid.HIDP_CAPS ReadCapabilities(string path)
         {
-            // Access 0 opens the device for querying attributes only, with read and write sharing
-            // and OPEN_EXISTING.
-            using (SafeFileHandle handle = Kernel32.CreateFile(path, 0, 3, IntPtr.Zero, 3, 0, 0))
+            // Access 0 opens the device for querying attributes only.
+            using (SafeFileHandle handle = Kernel32.CreateFile(path, 0, Kernel32.FILE_SHARE_READ | Kernel32.FILE_SHARE_WRITE, IntPtr.Zero, Kernel32.OPEN_EXISTING, 0, 0))
             {
                 if (!handle.IsInvalid)
                 {
@@ -87,7 +86,7 @@ namespace DRAVERIX.Hardware
 
         private static Win32.Hid.HIDD_ATTRIBUTES ReadHidAttributes(string path)
         {
-            using (SafeFileHandle handle = Kernel32.CreateFile(path, 0, 3, IntPtr.Zero, 3, 0, 0))
+            using (SafeFileHandle handle = Kernel32.CreateFile(path, 0, Kernel32.FILE_SHARE_READ | Kernel32.FILE_SHARE_WRITE, IntPtr.Zero, Kernel32.OPEN_EXISTING, 0, 0))
             {
                 Win32.Hid.HIDD_ATTRIBUTES attributes = new Win32.Hid.HIDD_ATTRIBUTES();
                 attributes.Size = Marshal.SizeOf(attributes);
@@ -108,7 +107,7 @@ namespace DRAVERIX.Hardware
 
         public static string GetSerialNumber(string path)
         {
-            SafeFileHandle handle = Kernel32.CreateFile(path, 0, 3, IntPtr.Zero, 3, 0, 0);
+            SafeFileHandle handle = Kernel32.CreateFile(path, 0, Kernel32.FILE_SHARE_READ | Kernel32.FILE_SHARE_WRITE, IntPtr.Zero, Kernel32.OPEN_EXISTING, 0, 0);
             string serial;
             try
             {
@@ -135,7 +134,7 @@ namespace DRAVERIX.Hardware
 
         public static string GetPhysicalDescriptor(string path)
         {
-            SafeFileHandle handle = Kernel32.CreateFile(path, 0, 3, IntPtr.Zero, 3, 0, 0);
+            SafeFileHandle handle = Kernel32.CreateFile(path, 0, Kernel32.FILE_SHARE_READ | Kernel32.FILE_SHARE_WRITE, IntPtr.Zero, Kernel32.OPEN_EXISTING, 0, 0);
             try
             {
                 if (!handle.IsInvalid)
@@ -157,7 +156,7 @@ namespace DRAVERIX.Hardware
 
         public static string GetManufacturerString(string path)
         {
-            SafeFileHandle handle = Kernel32.CreateFile(path, 0, 3, IntPtr.Zero, 3, 0, 0);
+            SafeFileHandle handle = Kernel32.CreateFile(path, 0, Kernel32.FILE_SHARE_READ | Kernel32.FILE_SHARE_WRITE, IntPtr.Zero, Kernel32.OPEN_EXISTING, 0, 0);
             if (!handle.IsInvalid)
             {
                 try
@@ -179,7 +178,7 @@ namespace DRAVERIX.Hardware
 
         public static string GetProductString(string path)
         {
-            SafeFileHandle handle = Kernel32.CreateFile(path, 0, 3, IntPtr.Zero, 3, 0, 0);
+            SafeFileHandle handle = Kernel32.CreateFile(path, 0, Kernel32.FILE_SHARE_READ | Kernel32.FILE_SHARE_WRITE, IntPtr.Zero, Kernel32.OPEN_EXISTING, 0, 0);
             if (!handle.IsInvalid)
             {
                 try

@@ -310,8 +310,7 @@ namespace DRAVERIX.Hardware
                         overlap.OffsetHigh = 0;
                         overlap.OffsetLow = 0;
 
-                        // BufferSize is 2 here, which happens to equal the number of wait handles.
-                        var res = Win32.Kernel32.WaitForMultipleObjects(BufferSize, waitHandles, false, Win32.Kernel32.INFINITE);
+                        var res = Win32.Kernel32.WaitForMultipleObjects(waitHandles.Length, waitHandles, false, Win32.Kernel32.INFINITE);
                         switch (res)
                         {
                             // Read completed: fetch the byte count, which decides how many reports

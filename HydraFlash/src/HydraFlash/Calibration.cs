@@ -233,7 +233,7 @@ namespace HydraFlash
 
         static byte[] FormatCalibration(byte[] data, CalibrationInfo info)
         {
-            byte[] calibration = new byte[262144];
+            byte[] calibration = new byte[Hardware.PositionSize];
             int dataLength = 0;
 
             for (int i = 0; i < calibration.Length; i++)
@@ -364,7 +364,7 @@ namespace HydraFlash
                     if (File.Exists(info.FullPath))
                     {
                         file = File.ReadAllBytes(info.FullPath);
-                        byte[] calibration = new byte[262144];
+                        byte[] calibration = new byte[Hardware.PositionSize];
 
                         for (int i = 0; i < calibration.Length; i++)
                         {

@@ -288,7 +288,7 @@ namespace HydraFlash
 						item.FileName = header.FileName;
 						item.Date = header.Date;
 						item.UserID = header.UserID;
-						item.PATS = (header.ECUType == 4 ? true : false);
+						item.PATS = (header.ECUType == ECUTypes.E38 ? true : false);
 						item.Programmed = true;
 						
 						if (header.Source == CalibrationSource.Web)
@@ -336,7 +336,7 @@ namespace HydraFlash
 		{
 			Int32 address = hardwareInfo.GetPositionAddress(position);
 
-			return CalibrationHeader.FromBinary(port.Read(handle, address, 122));
+			return CalibrationHeader.FromBinary(port.Read(handle, address, CalibrationHeader.BinarySize));
 		}
 
 		public static CalibrationHeader[] ReadCalibrationHeaders()

@@ -72,7 +72,7 @@ namespace HydraFlash
                     status.PositionsToProcess = Hardware.GetRequiresEditCount(calibrations);
                     status.ProcessingPosition = 0;
 
-                    for (int i = 0; i < 15; i++)
+                    for (int i = 0; i < Hardware.PositionCount; i++)
                     {
                         if (this.ProcessPosition(i, calibrations[i]))
                         {

@@ -19,7 +19,7 @@ namespace HydraFlash
             int address = Hardware.GetInfo().GetPositionAddress(position);
 
             //  Initialize the var to save the calibration into
-            byte[] info = new byte[0x40000];
+            byte[] info = new byte[Hardware.PositionSize];
 
             int length = 4096;
 

@@ -354,7 +354,7 @@ namespace HydraFlash.Forms
                     else SetStatusText("Standard Library Loaded Successfully");
                     // Fifteen positions are loaded from the chip. The same count is used when
                     // printing the list.
-                    for (int p = 0; p < 15; p++)
+                    for (int p = 0; p < Hardware.PositionCount; p++)
                     {
                         this.calibrationList1.SetPosition(p, Hardware.GetCalibrationInfo(p));
                         toolStripStatusLabelChipSerial.Text = "Hydra S/N: " + globals.ChipSerial;
@@ -846,7 +846,7 @@ namespace HydraFlash.Forms
                     }
                     m_TEXTTITLE += string.Format("" + "\r\n");
                     // Lines are numbered 01 to 15 for positions 0 to 14.
-                    for (int i = 0; i < 15; i++)
+                    for (int i = 0; i < Hardware.PositionCount; i++)
                     {
                         if (Hardware.GetCalibrationInfo(i) != null)
                         {
