@@ -856,7 +856,7 @@ namespace DRAVERIX.Hardware
             reset.Routing = UsbMessage.NewRouting();
             reset.IsSystem = true;   
             // The reply is not checked. A timeout goes unreported.
-            UsbMessage result = Transfer(reset, reset.Command, 1000);            
+            Transfer(reset, reset.Command, 1000);            
         }                
 
         /// <summary>

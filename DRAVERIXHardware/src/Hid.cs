@@ -108,13 +108,11 @@ namespace DRAVERIX.Hardware
         public static string GetSerialNumber(string path)
         {
             SafeFileHandle handle = Kernel32.CreateFile(path, 0, Kernel32.FILE_SHARE_READ | Kernel32.FILE_SHARE_WRITE, IntPtr.Zero, Kernel32.OPEN_EXISTING, 0, 0);
-            string serial;
             try
             {
                 if (!handle.IsInvalid)
                 {
-                    byte[] serialBytes;
-                    serialBytes = new byte[256];
+                    byte[] serialBytes = new byte[256];
 
                     if (Win32.Hid.HidD_GetSerialNumberString(handle, serialBytes, 256))
                     {
@@ -128,8 +126,7 @@ namespace DRAVERIX.Hardware
             {
                 handle.Close();
             }
-            serial = "";
-            return serial;
+            return "";
         }
 
         public static string GetPhysicalDescriptor(string path)

@@ -73,7 +73,7 @@ namespace HydraFlash
                 header.FileName = System.Text.Encoding.ASCII.GetString(data, 22, 96);
                 if (!string.IsNullOrEmpty(header.FileName))
                     header.FileName = header.FileName.Replace("\0", "");
-                if (header.FileName.Length > 0 && header.FileName[0] == (char)0x3F) // check for ?
+                if (header.FileName.Length > 0 && header.FileName[0] == '?')
                 {
                     header.FileName = header.FileName.Replace("?", "");
                     header.FileName = "**Undefined**";

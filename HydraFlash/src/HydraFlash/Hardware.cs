@@ -288,7 +288,7 @@ namespace HydraFlash
 						item.FileName = header.FileName;
 						item.Date = header.Date;
 						item.UserID = header.UserID;
-						item.PATS = (header.ECUType == ECUTypes.E38 ? true : false);
+						item.PATS = header.ECUType == ECUTypes.E38;
 						item.Programmed = true;
 						
 						if (header.Source == CalibrationSource.Web)
@@ -457,7 +457,7 @@ namespace HydraFlash
 
 					bytesTransferred += chunk;
 
-					ProgressChangedEventArgs args = new ProgressChangedEventArgs((int) ((float) (bytesTransferred * 100.0f / Data.Length)), null);
+					ProgressChangedEventArgs args = new ProgressChangedEventArgs((int)(bytesTransferred * 100.0f / Data.Length), null);
 
 					OnProgrammingProgress(args);
 				}

@@ -43,10 +43,10 @@ namespace HydraFlash
         /// <returns>Overall progress</returns>
         private int GetOverallProgress(int positionProgress)
         {
-            float lowPercent = (float)((float)(status.ProcessingPosition * 100f) / (float)status.PositionsToProcess);
-            float highPercent = (float)((float)((status.ProcessingPosition + 1) * 100f) / (float)status.PositionsToProcess);
+            float lowPercent = status.ProcessingPosition * 100f / status.PositionsToProcess;
+            float highPercent = (status.ProcessingPosition + 1) * 100f / status.PositionsToProcess;
 
-            float inc = (((float)positionProgress / 100f) * (highPercent - lowPercent));
+            float inc = positionProgress / 100f * (highPercent - lowPercent);
 
             return (int)(lowPercent + inc);
         }

@@ -26,7 +26,7 @@ namespace HydraFlash
                 Buffer.BlockCopy(data, 0, content, position, count);
                 position += count;
 
-                int progress = (int)(position * 100f / (float)content.Length);
+                int progress = (int)(position * 100f / content.Length);
 
                 ReportProgress(progress, null);
             }

@@ -35,7 +35,7 @@ namespace HydraFlash
                 offset += count;
 
                 //  Calculate the progress after the block we just read
-                int progress = (int)(offset * 100f / (float)info.Length);
+                int progress = (int)(offset * 100f / info.Length);
 
                 //  Report the progress to the calling worker
                 ReportProgress(progress, null);
