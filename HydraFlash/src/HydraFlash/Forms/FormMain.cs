@@ -32,7 +32,7 @@ namespace HydraFlash.Forms
         private System.Windows.Forms.ToolStripMenuItem fileToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemExit;
         private System.Windows.Forms.ToolStripMenuItem helpToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem1;
+        private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemCheckForUpdates;
         private System.Windows.Forms.ToolStripSeparator toolStripSeparator1;
         private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemAbout;
         private System.Windows.Forms.ToolTip toolTip1;
@@ -41,7 +41,7 @@ namespace HydraFlash.Forms
         private System.Windows.Forms.ToolStripSeparator toolStripSeparator2;
         private System.Windows.Forms.ToolStripButton toolStripButtonRefresh;
         private System.Windows.Forms.ToolStripButton toolStripButtonProgram;
-        private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem4;
+        private System.Windows.Forms.ToolStripMenuItem hydraChipToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemHardwareInfo;
         private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemUpdateFirmware;
         private System.Windows.Forms.ToolStripButton toolStripButtonVerify;
@@ -53,7 +53,7 @@ namespace HydraFlash.Forms
         private System.Windows.Forms.Timer timerVehicleStatus;
         private System.Windows.Forms.BindingSource calibrationFileInfoBindingSource;
         private System.Windows.Forms.BindingSource calibrationFileInfoBindingSource1;
-        private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem3;
+        private System.Windows.Forms.ToolStripMenuItem toolsToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemConversions;
         private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemOptions;
         private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemRefreshCals;
@@ -831,20 +831,20 @@ namespace HydraFlash.Forms
             }
             else
             {
-                string m_TEXTTITLE = "";
+                string calListText = "";
 
                 PrintDialog printDialog = new PrintDialog();
                 printDialog.PrinterSettings = new System.Drawing.Printing.PrinterSettings();
                 if (System.Windows.Forms.DialogResult.OK == printDialog.ShowDialog())
                 {
-                    m_TEXTTITLE += string.Format("PeltaLio Performance" + "\r\n" + "\r\n");
-                    m_TEXTTITLE += string.Format("Hydra Serial Number: {0}" + "\r\n", globals.ChipSerial);
+                    calListText += string.Format("PeltaLio Performance" + "\r\n" + "\r\n");
+                    calListText += string.Format("Hydra Serial Number: {0}" + "\r\n", globals.ChipSerial);
                     DRAVERIX.Hardware.HardwareInfo hi = Hardware.GetInfo();
                     if (hi != null)
                     {
-                        m_TEXTTITLE += string.Format("Hydra Firmware Version: {0}" + "\r\n", hi.FirmwareVersion);
+                        calListText += string.Format("Hydra Firmware Version: {0}" + "\r\n", hi.FirmwareVersion);
                     }
-                    m_TEXTTITLE += string.Format("" + "\r\n");
+                    calListText += string.Format("" + "\r\n");
                     // Lines are numbered 01 to 15 for positions 0 to 14.
                     for (int i = 0; i < Hardware.PositionCount; i++)
                     {
@@ -852,23 +852,23 @@ namespace HydraFlash.Forms
                         {
                             if (Hardware.ReadCalibrationHeader(i).Source == CalibrationSource.File)
                             {
-                                m_TEXTTITLE += string.Format("{0:00} - Local File : {1}" + "\r\n", i + 1,
+                                calListText += string.Format("{0:00} - Local File : {1}" + "\r\n", i + 1,
                                                              Hardware.ReadCalibrationHeader(i).FileName);
                             }
                             else
                             {
-                                m_TEXTTITLE += string.Format("{0:00} - Server File: {1}" + "\r\n", i + 1,
+                                calListText += string.Format("{0:00} - Server File: {1}" + "\r\n", i + 1,
                                                              Hardware.GetCalibrationInfo(i));
                             }
                         }
                         else
                         {
-                            m_TEXTTITLE += string.Format("{0:00} - **BLANK**" + "\r\n", i + 1);
+                            calListText += string.Format("{0:00} - **BLANK**" + "\r\n", i + 1);
                         }
                     }
 
                     // A form feed ends the page text.
-                    m_TEXTTITLE += "\f";
+                    calListText += "\f";
                     var pd = new System.Drawing.Printing.PrintDocument();
                     try
                     {
@@ -884,7 +884,7 @@ namespace HydraFlash.Forms
                         {
                             using (Font font = new Font("Arial", 12))
                             {
-                                e1.Graphics.DrawString(m_TEXTTITLE, font,
+                                e1.Graphics.DrawString(calListText, font,
                                     Brushes.Black,
                                     new RectangleF(0, 0, pd.DefaultPageSettings.PrintableArea.Width,
                                         pd.DefaultPageSettings.PrintableArea.Height));
@@ -924,7 +924,7 @@ namespace HydraFlash.Forms
             System.Diagnostics.Process.Start("http://rd.gopeltalio.example/");
         }
 
-        private void toolStripMenuItem1_Click(object sender, EventArgs e)
+        private void toolStripMenuItemCheckForUpdates_Click(object sender, EventArgs e)
         {
             System.Diagnostics.Process.Start("http://www.gopeltalio.example/hydraflash/_hydraflash.shtml");
         }
@@ -971,13 +971,13 @@ namespace HydraFlash.Forms
             this.toolStripMenuItemPrintCalList = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripSeparator10 = new System.Windows.Forms.ToolStripSeparator();
             this.toolStripMenuItemExit = new System.Windows.Forms.ToolStripMenuItem();
-            this.toolStripMenuItem4 = new System.Windows.Forms.ToolStripMenuItem();
+            this.hydraChipToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripMenuItemReadECU = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripSeparator6 = new System.Windows.Forms.ToolStripSeparator();
             this.toolStripMenuItemHardwareInfo = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripMenuItemUpdateFirmware = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripMenuItemForceUpdateDeviceFirmware = new System.Windows.Forms.ToolStripMenuItem();
-            this.toolStripMenuItem3 = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripMenuItemRefreshCals = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripMenuItemConversions = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripSeparator8 = new System.Windows.Forms.ToolStripSeparator();
@@ -990,7 +990,7 @@ namespace HydraFlash.Forms
             this.toolStripSeparator2 = new System.Windows.Forms.ToolStripSeparator();
             this.toolStripMenuItemResetSoftwareActivation = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripSeparator12 = new System.Windows.Forms.ToolStripSeparator();
-            this.toolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolStripMenuItemCheckForUpdates = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripSeparator11 = new System.Windows.Forms.ToolStripSeparator();
             this.toolStripMenuItemAbout = new System.Windows.Forms.ToolStripMenuItem();
             this.toolTip1 = new System.Windows.Forms.ToolTip(this.components);
@@ -1036,8 +1036,8 @@ namespace HydraFlash.Forms
             this.menuStrip1.Font = new System.Drawing.Font("Tahoma", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.menuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.fileToolStripMenuItem,
-            this.toolStripMenuItem4,
-            this.toolStripMenuItem3,
+            this.hydraChipToolStripMenuItem,
+            this.toolsToolStripMenuItem,
             this.helpToolStripMenuItem});
             this.menuStrip1.Location = new System.Drawing.Point(0, 0);
             this.menuStrip1.Name = "menuStrip1";
@@ -1076,17 +1076,17 @@ namespace HydraFlash.Forms
             this.toolStripMenuItemExit.Text = "E&xit";
             this.toolStripMenuItemExit.Click += new System.EventHandler(this.toolStripMenuItemExit_Click);
             // 
-            // toolStripMenuItem4
+            // hydraChipToolStripMenuItem
             // 
-            this.toolStripMenuItem4.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.hydraChipToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.toolStripMenuItemReadECU,
             this.toolStripSeparator6,
             this.toolStripMenuItemHardwareInfo,
             this.toolStripMenuItemUpdateFirmware,
             this.toolStripMenuItemForceUpdateDeviceFirmware});
-            this.toolStripMenuItem4.Name = "toolStripMenuItem4";
-            this.toolStripMenuItem4.Size = new System.Drawing.Size(72, 20);
-            this.toolStripMenuItem4.Text = "Hydra Chip";
+            this.hydraChipToolStripMenuItem.Name = "hydraChipToolStripMenuItem";
+            this.hydraChipToolStripMenuItem.Size = new System.Drawing.Size(72, 20);
+            this.hydraChipToolStripMenuItem.Text = "Hydra Chip";
             // 
             // toolStripMenuItemReadECU
             // 
@@ -1125,16 +1125,16 @@ namespace HydraFlash.Forms
             this.toolStripMenuItemForceUpdateDeviceFirmware.Visible = false;
             this.toolStripMenuItemForceUpdateDeviceFirmware.Click += new System.EventHandler(this.toolStripMenuItemForceUpdateDeviceFirmware_Click);
             // 
-            // toolStripMenuItem3
+            // toolsToolStripMenuItem
             // 
-            this.toolStripMenuItem3.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.toolsToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.toolStripMenuItemRefreshCals,
             this.toolStripMenuItemConversions,
             this.toolStripSeparator8,
             this.toolStripMenuItemOptions});
-            this.toolStripMenuItem3.Name = "toolStripMenuItem3";
-            this.toolStripMenuItem3.Size = new System.Drawing.Size(44, 20);
-            this.toolStripMenuItem3.Text = "Tools";
+            this.toolsToolStripMenuItem.Name = "toolsToolStripMenuItem";
+            this.toolsToolStripMenuItem.Size = new System.Drawing.Size(44, 20);
+            this.toolsToolStripMenuItem.Text = "Tools";
             // 
             // toolStripMenuItemRefreshCals
             // 
@@ -1174,7 +1174,7 @@ namespace HydraFlash.Forms
             this.toolStripSeparator2,
             this.toolStripMenuItemResetSoftwareActivation,
             this.toolStripSeparator12,
-            this.toolStripMenuItem1,
+            this.toolStripMenuItemCheckForUpdates,
             this.toolStripSeparator11,
             this.toolStripMenuItemAbout});
             this.helpToolStripMenuItem.Name = "helpToolStripMenuItem";
@@ -1229,13 +1229,13 @@ namespace HydraFlash.Forms
             this.toolStripSeparator12.Name = "toolStripSeparator12";
             this.toolStripSeparator12.Size = new System.Drawing.Size(210, 6);
             // 
-            // toolStripMenuItem1
+            // toolStripMenuItemCheckForUpdates
             // 
-            this.toolStripMenuItem1.Name = "toolStripMenuItem1";
-            this.toolStripMenuItem1.ShortcutKeys = System.Windows.Forms.Keys.F12;
-            this.toolStripMenuItem1.Size = new System.Drawing.Size(213, 22);
-            this.toolStripMenuItem1.Text = "Check for Updates...";
-            this.toolStripMenuItem1.Click += new System.EventHandler(this.toolStripMenuItem1_Click);
+            this.toolStripMenuItemCheckForUpdates.Name = "toolStripMenuItemCheckForUpdates";
+            this.toolStripMenuItemCheckForUpdates.ShortcutKeys = System.Windows.Forms.Keys.F12;
+            this.toolStripMenuItemCheckForUpdates.Size = new System.Drawing.Size(213, 22);
+            this.toolStripMenuItemCheckForUpdates.Text = "Check for Updates...";
+            this.toolStripMenuItemCheckForUpdates.Click += new System.EventHandler(this.toolStripMenuItemCheckForUpdates_Click);
             // 
             // toolStripSeparator11
             // 
