@@ -17,16 +17,16 @@ namespace HydraFlash
             byte[] content = new byte[0x40000];
             int length = 1024;
 
-            int position = 0;
+            int offset = 0;
 
-            while (position < content.Length)
+            while (offset < content.Length)
             {
-                int count = Math.Min(content.Length - position, length);
-                byte[] data = Hardware.ReadECU(address + position, count);
-                Buffer.BlockCopy(data, 0, content, position, count);
-                position += count;
+                int count = Math.Min(content.Length - offset, length);
+                byte[] data = Hardware.ReadECU(address + offset, count);
+                Buffer.BlockCopy(data, 0, content, offset, count);
+                offset += count;
 
-                int progress = (int)(position * 100f / content.Length);
+                int progress = (int)(offset * 100f / content.Length);
 
                 ReportProgress(progress, null);
             }

@@ -19,30 +19,30 @@ namespace HydraFlash
             int address = Hardware.GetInfo().GetPositionAddress(position);
 
             //  Initialize the var to save the calibration into
-            byte[] info = new byte[Hardware.PositionSize];
+            byte[] calibration = new byte[Hardware.PositionSize];
 
             int length = 4096;
 
             int offset = 0;
 
-            while (offset < info.Length)
+            while (offset < calibration.Length)
             {
-                int count = Math.Min(info.Length - offset, length);
+                int count = Math.Min(calibration.Length - offset, length);
 
                 //  Read the calibration data from the hardware and put into byte array
                 byte[] data = Hardware.Read(address + offset, count);
-                Buffer.BlockCopy(data, 0, info, offset, count);
+                Buffer.BlockCopy(data, 0, calibration, offset, count);
                 offset += count;
 
                 //  Calculate the progress after the block we just read
-                int progress = (int)(offset * 100f / info.Length);
+                int progress = (int)(offset * 100f / calibration.Length);
 
                 //  Report the progress to the calling worker
                 ReportProgress(progress, null);
             }
 
             //  Set the results of the worker
-            e.Result = info;
+            e.Result = calibration;
         }
     }
 }
