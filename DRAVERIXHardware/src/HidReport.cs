@@ -59,12 +59,10 @@ namespace DRAVERIX.Hardware
         /// Gets a value indicating whether report contains data.
         /// </summary>
         /// <value><c>true</c> when data is available; otherwise <c>false</c>.</value>
-        public bool Empty
+        public bool HasData
         {
             get
             {
-                // Returns true when data is present, which is the opposite of what the name
-                // suggests.
                 return Data != null && Data.Length > 0;
             }
         }
