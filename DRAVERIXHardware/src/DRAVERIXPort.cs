@@ -41,10 +41,10 @@ namespace DRAVERIX.Hardware
         }
 
         /// <summary>
-        /// Reads the data from the ECU at the specified memory address.
+        /// Reads the data from the device memory at the specified address.
         /// </summary>
         /// <param name="handle">The device handle</param>
-        /// <param name="address">The ECU memory address to read from</param>
+        /// <param name="address">The device memory address to read from</param>
         /// <param name="len">The number of bytes to read</param>
         /// <returns>An array containing the read data.</returns>
         public byte[] Read(DeviceHandle handle, int address, int len)
@@ -85,7 +85,7 @@ namespace DRAVERIX.Hardware
 
 
         /// <summary>
-        /// Erases the ECU on the specied blockNumbers
+        /// Erases the device memory on the specied blockNumbers
         /// </summary>
         /// <param name="handle">The device handle</param>
         /// <param name="blockNumbers">block numbers to erase</param>
@@ -104,10 +104,10 @@ namespace DRAVERIX.Hardware
 
 
         /// <summary>
-        /// Writes the ECU on the specified address.
+        /// Writes the device memory on the specified address.
         /// </summary>
         /// <param name="handle">The device handle</param>
-        /// <param name="address">The ECU memory address to write to</param>
+        /// <param name="address">The device memory address to write to</param>
         /// <param name="data">an array with the data to be written</param>
         public void Write(DeviceHandle handle, int address, byte[] data)
         {
@@ -123,10 +123,10 @@ namespace DRAVERIX.Hardware
         }
 
         /// <summary>
-        /// Validates the ECU data at the specified address.
+        /// Validates the device memory data at the specified address.
         /// </summary>
         /// <param name="handle">The device handle</param>
-        /// <param name="address">The ECU memory address to validate</param>
+        /// <param name="address">The device memory address to validate</param>
         /// <param name="data">an array with the data to validate against</param>
         public void Validate(DeviceHandle handle, int address, byte[] data)
         {

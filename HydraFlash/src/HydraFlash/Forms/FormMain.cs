@@ -1772,8 +1772,8 @@ namespace HydraFlash.Forms
                     // positions that hold a calibration.
                     dialog.FileName = (calibrationList1.GetCalibrations())[position].Value.FileName;
                     // Replace swaps every occurrence of the extension text in the name, not only
-                    // the trailing one. DefaultExt already starts with '.', so the result has two
-                    // dots before the extension.
+                    // the trailing one. DefaultExt drops the leading '.', so the result has one dot
+                    // before the extension.
                     dialog.FileName = dialog.FileName.Replace(Path.GetExtension(dialog.FileName), "." + dialog.DefaultExt);
                 }
                 else
