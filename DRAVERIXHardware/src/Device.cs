@@ -639,7 +639,7 @@ namespace DRAVERIX.Hardware
                             BitConverter.GetBytes(message.Routing).CopyTo(report.Data, 1);
 
                             report.Data[3] = sequenceCount++;       // Sequence 
-                            report.Data[4] = (byte)0;
+                            report.Data[4] = 0;
 
                             // The source offset assumes the first report was full, which holds
                             // whenever follow-on reports exist.
